@@ -350,7 +350,7 @@ namespace Solvodex
                     string selectSql = @"SELECT *
                                 FROM [sszSOLVODEXLog]
                                 ORDER BY [solvodexId]";
-                    var items = cnn.Query<TableLogItem>(selectSql, null, null, true);
+                    var items = cnn.Query<TableLogItem>(selectSql, (object)null, null, true);
                     return items.ToList();
                 }
             }

@@ -33,7 +33,7 @@ namespace Solvodex
         }
 
         public static X509Certificate2 GetCertificate(String id) {
-            if (id.Contains('.') && File.Exists(id)) {
+            if (id.Contains('.') && File.Exists(id.Split(';')[0])) {
                 return GetCertificateFromFile(id);
             }  else 
                 return GetCertificateFromStore(id);
