@@ -20,15 +20,10 @@ namespace Solvodex.Tests
         {
             string file = Path.Combine(Path.GetTempPath(), "solvodex-test-" + Guid.NewGuid().ToString("N") + ".db");
             string dll = Directory.GetFiles(Path.Combine(TestHost.RepoRoot, "stubs", "SqlServer", "bin"), "SqlServer.dll", SearchOption.AllDirectories).First();
-            var info = new ProcessStartInfo("dotnet", "\"" + dll + "\" 0 \"" + file + "\" \"" + Path.Combine(TestHost.RepoRoot, "src", "Data", "schema.sql") + "\"")
-            {
-                UseShellExecute = false,
-                RedirectStandardOutput = true
-            };
-            server = Process.Start(info);
+            server = TestHost.Start("dotnet", new[] { dll, "0", file, Path.Combine(TestHost.RepoRoot, "src", "Data", "schema.sql") });
             string line = server.StandardOutput.ReadLine();
             Assert.StartsWith("Listening on 127.0.0.1:", line);
-            ConnectionString = "Server=127.0.0.1," + line.Split(':').Last() + ";Database=solvodex;User ID=sa;Password=sa;Encrypt=false";
+            ConnectionString = "Server=127.0.0.1," + line.Split(':').Last() + ";Database=solvodex;User ID=sa;Password=sa;Encrypt=false;Enlist=false";
             Database.ConnectionString = ConnectionString;
             Program.Main(new[] { "set", "the", "logger", "up" });
         }

@@ -43,7 +43,7 @@ namespace Solvodex.Tests
             public string Output;
         }
 
-        public static Result Run(string file, string[] args, IDictionary<string, string> env = null, string input = "", int timeoutSeconds = 120)
+        public static Process Start(string file, string[] args, IDictionary<string, string> env = null)
         {
             var info = new ProcessStartInfo(file)
             {
@@ -56,7 +56,12 @@ namespace Solvodex.Tests
             foreach (string arg in args) info.Arguments += " \"" + arg.Replace("\"", "\\\"") + "\"";
             info.EnvironmentVariables["MONO_IOMAP"] = "all";
             if (env != null) foreach (var e in env) info.EnvironmentVariables[e.Key] = e.Value;
-            using (Process p = Process.Start(info))
+            return Process.Start(info);
+        }
+
+        public static Result Run(string file, string[] args, IDictionary<string, string> env = null, string input = "", int timeoutSeconds = 120)
+        {
+            using (Process p = Start(file, args, env))
             {
                 p.StandardInput.Write(input);
                 p.StandardInput.Close();
@@ -72,9 +77,14 @@ namespace Solvodex.Tests
         /// </summary>
         public static Result RunProgram(string[] args, IDictionary<string, string> env = null, string input = "")
         {
+            return Run("mono", ProgramArguments(args), env, input);
+        }
+
+        public static string[] ProgramArguments(string[] args)
+        {
             var all = new List<string> { Path.Combine(ProgramDir, "Solvodex.exe") };
             all.AddRange(args);
-            return Run("mono", all.ToArray(), env, input);
+            return all.ToArray();
         }
     }
 }
