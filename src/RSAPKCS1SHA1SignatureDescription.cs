@@ -5,12 +5,15 @@ namespace Solvodex {
     public class RSAPKCS1SHA1SignatureDescription : SignatureDescription {
         private readonly string _hashAlgorithm;
 
-        public RSAPKCS1SHA1SignatureDescription() {
+        public RSAPKCS1SHA1SignatureDescription() : this(typeof(SHA1Managed), "SHA1") {
+        }
+
+        protected RSAPKCS1SHA1SignatureDescription(Type digestAlgorithm, string hashAlgorithm) {
             KeyAlgorithm = typeof(RSACryptoServiceProvider).FullName;
-            DigestAlgorithm = typeof(SHA1Managed).FullName;
+            DigestAlgorithm = digestAlgorithm.FullName;
             FormatterAlgorithm = typeof(RSAPKCS1SignatureFormatter).FullName;
             DeformatterAlgorithm = typeof(RSAPKCS1SignatureDeformatter).FullName;
-            _hashAlgorithm = "SHA1";
+            _hashAlgorithm = hashAlgorithm;
         }
 
         public override AsymmetricSignatureDeformatter CreateDeformatter(AsymmetricAlgorithm key) {

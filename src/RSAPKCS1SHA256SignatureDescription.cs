@@ -1,36 +1,12 @@
-using System;
 using System.Security.Cryptography;
 
 namespace Solvodex {
-    public class RSAPKCS1SHA256SignatureDescription : SignatureDescription {
-        private readonly string _hashAlgorithm;
-
-        public RSAPKCS1SHA256SignatureDescription() {
-            KeyAlgorithm = typeof(RSACryptoServiceProvider).FullName;
-            DigestAlgorithm = typeof(SHA256Managed).FullName;
-            FormatterAlgorithm = typeof(RSAPKCS1SignatureFormatter).FullName;
-            DeformatterAlgorithm = typeof(RSAPKCS1SignatureDeformatter).FullName;
-            _hashAlgorithm = "SHA256";
-        }
-
-        public override AsymmetricSignatureDeformatter CreateDeformatter(AsymmetricAlgorithm key) {
-            if (key == null) {
-                throw new ArgumentNullException("key");
-            }
-
-            RSAPKCS1SignatureDeformatter item = new RSAPKCS1SignatureDeformatter(key);
-            item.SetHashAlgorithm(_hashAlgorithm);
-            return item;
-        }
-
-        public override AsymmetricSignatureFormatter CreateFormatter(AsymmetricAlgorithm key) {
-            if (key == null) {
-                throw new ArgumentNullException("key");
-            }
-
-            RSAPKCS1SignatureFormatter item = new RSAPKCS1SignatureFormatter(key);
-            item.SetHashAlgorithm(_hashAlgorithm);
-            return item;
+    /// <summary>
+    /// RSA PKCS#1 signatures with SHA-256, for Mono, whose System.Deployment lacks
+    /// System.Deployment.Internal.CodeSigning.RSAPKCS1SHA256SignatureDescription.
+    /// </summary>
+    public class RSAPKCS1SHA256SignatureDescription : RSAPKCS1SHA1SignatureDescription {
+        public RSAPKCS1SHA256SignatureDescription() : base(typeof(SHA256Managed), "SHA256") {
         }
     }
 }
