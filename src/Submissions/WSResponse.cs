@@ -21,8 +21,8 @@ namespace Solvodex.Submissions
             ack = new AckInfo
             {
                 ID = response.CorrelationID,
-                function = response.Function ?? "",
-                qualifier = response.Qualifier ?? "",
+                function = response.Function,
+                qualifier = response.Qualifier,
                 Class = response.Class,
                 VS = ID.Value
             };

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.IO.Compression;
+using System.Linq;
 using System.Security.Cryptography.Pkcs;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
@@ -57,12 +58,18 @@ namespace Solvodex.Tests
         }
 
         [Fact]
-        public void GetCertificateOpensAFileWithItsPassword()
+        public void GetCertificateOpensAFileWithItsPasswordAndGivesItsPublicKey()
         {
             string file = Path.Combine(TestHost.CertDir, "firma.pfx");
 
-            Assert.True(Utils.GetCertificate(file + ";heslo").HasPrivateKey);
+            var certificate = Utils.GetCertificate(file + ";heslo");
+            Assert.True(certificate.HasPrivateKey);
             Assert.Null(Utils.GetCertificate(file + ".missing;heslo"));
+
+            byte[] publicKey = Convert.FromBase64String(Utils.GetCertificatePublicKey(certificate));
+            byte[] rsaKey = certificate.PublicKey.EncodedKeyValue.RawData;
+            Assert.Equal(0x30, publicKey[0]);
+            Assert.Equal(rsaKey, publicKey.Skip(publicKey.Length - rsaKey.Length));
         }
     }
 }
