@@ -248,7 +248,7 @@ namespace Solvodex.Submissions
 
 			try
 			{
-				VerificationINPUT.CheckSignature(true);
+				VerificationINPUT.CheckSignature(false);
 			}
 			catch (Exception e)
 			{
@@ -258,6 +258,7 @@ namespace Solvodex.Submissions
 
 			byte[] decryptedDigest = VerificationINPUT.ContentInfo.Content;
 			Trace.WriteLine("Compare hash bytes");
+			if (digest == null || decryptedDigest.Length != digest.Length) return false;
 			for (int i = 0; i < digest.Length; i++)
 			{
 				Trace.WriteLine(String.Format("Compare({3}) {0} to {1} = {2}", digest[i], decryptedDigest[i], digest[i] == decryptedDigest[i], i));
@@ -309,7 +310,7 @@ namespace Solvodex.Submissions
 				Trace.WriteLine("GGSig validation signer " + signer.Subject + " " + signer.Issuer);
 				try
 				{
-					cms.CheckSignature(true);
+					cms.CheckSignature(false);
 					if (signedSequence != null && signedSequence.SequenceEqual(cleanbytes))
 					{
 						Trace.WriteLine("GGSig signature valid");
@@ -361,14 +362,11 @@ namespace Solvodex.Submissions
 
 					if (xmlDigitalSignature.GetElementsByTagName("KeyInfo").Count == 0)
 					{
-						System.Security.Cryptography.RSACryptoServiceProvider rsaProvider = (System.Security.Cryptography.RSACryptoServiceProvider)signer.PublicKey.Key;
-						System.Security.Cryptography.AsymmetricAlgorithm publicKey = rsaProvider;
-
-						valid = signedXml.CheckSignature(publicKey);
+						valid = signedXml.CheckSignature(signer, false);
 					}
 					else
 					{
-						valid = signedXml.CheckSignature();
+						valid = signedXml.CheckSignature(signer, false);
 					}
 
 					if (valid)

@@ -35,12 +35,14 @@ namespace Vrep
 
         readonly X509Certificate2 certificate;
         readonly int notReadyPolls;
+        readonly string digest;
         readonly Dictionary<string, Transaction> transactions = new Dictionary<string, Transaction>();
 
-        public Gateway(X509Certificate2 certificate, int notReadyPolls)
+        public Gateway(X509Certificate2 certificate, int notReadyPolls, string digest)
         {
             this.certificate = certificate;
             this.notReadyPolls = notReadyPolls;
+            this.digest = digest;
         }
 
         public PollResponse Submit(string tclass, BindingList<BodyPart> bodies, BindingList<OptionalParameter> optionals)
@@ -115,11 +117,11 @@ namespace Vrep
         /// <summary>
         /// The digest of a Message's canonical form, taken with an empty SignatureValue.
         /// </summary>
-        static byte[] Digest(XmlDocument message)
+        static byte[] Digest(XmlDocument message, string algorithm)
         {
             var canonical = new XmlDsigC14NTransform();
             canonical.LoadInput(message);
-            return canonical.GetDigestedOutput(new SHA512Managed());
+            return canonical.GetDigestedOutput(HashAlgorithm.Create(algorithm));
         }
 
         Transaction ReadQuery(XmlElement body)
@@ -131,7 +133,7 @@ namespace Vrep
             XmlNode signatureValue = message.SelectSingleNode("/e:Message/e:Header/e:Signature/e:SignatureValue", ns);
             byte[] signature = Convert.FromBase64String(signatureValue.InnerText);
             signatureValue.InnerText = "";
-            byte[] digest = Digest(message);
+            byte[] digest = Digest(message, "SHA512");
 
             var envelope = new EnvelopedCms();
             envelope.Decode(Convert.FromBase64String(message.SelectSingleNode("/e:Message/e:Body/*/e:Data", ns).InnerText));
@@ -155,7 +157,7 @@ namespace Vrep
 
         /// <summary>
         /// The office's answer: the envelope Message whose Data holds the gzipped DZDPNOdpoved,
-        /// encrypted to the query's certificate, signed with the gateway's certificate.
+        /// encrypted to the query's certificate, signed with the gateway's certificate over the digest it was given.
         /// </summary>
         string SignedAnswer(Transaction transaction)
         {
@@ -169,12 +171,12 @@ namespace Vrep
             DateTime now = DateTime.Now;
             var message = new XmlDocument();
             message.LoadXml("<Message xmlns=\"" + Envelope + "\"><Header><Signature>"
-                + "<DigestMethod Algorithm=\"http://www.w3.org/2001/04/xmlenc#sha512\" /><SignatureValue />"
+                + "<DigestMethod Algorithm=\"http://www.w3.org/2001/04/xmlenc#" + digest.ToLowerInvariant() + "\" /><SignatureValue />"
                 + "<TimeStamp><date>" + now.ToString("yyyyMMdd") + "</date><time>" + now.ToString("HH:mm:ss") + "</time></TimeStamp>"
                 + "</Signature></Header><Body><ProcessingResponse>"
                 + "<Data encryptionAlgorithm=\"PKCS7\" compression=\"GZIP\" contentEncoding=\"base64\">" + Convert.ToBase64String(envelope.Encode()) + "</Data>"
                 + "</ProcessingResponse></Body></Message>");
-            var signed = new SignedCms(new ContentInfo(Digest(message)));
+            var signed = new SignedCms(new ContentInfo(Digest(message, digest)));
             signed.ComputeSignature(new CmsSigner(certificate) { IncludeOption = X509IncludeOption.EndCertOnly });
             message.GetElementsByTagName("SignatureValue", Envelope)[0].InnerText = Convert.ToBase64String(signed.Encode());
             return message.DocumentElement.OuterXml;

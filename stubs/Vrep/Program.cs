@@ -6,6 +6,7 @@
 // whose DatumVznikuNotifikace lies in the query's period.
 //
 //   mono Vrep.exe <port> <gateway pfx> [polls answered "not ready" before the answer, 0 by default]
+//                 [digest of the answer's signature: SHA512 by default, or SHA256]
 //
 // It prints "Listening on http://127.0.0.1:<port>/vrep" once it takes requests.
 using System;
@@ -22,7 +23,7 @@ namespace Vrep
         public static void Main(string[] args)
         {
             var certificate = new X509Certificate2(args[1], "");
-            var gateway = new Gateway(certificate, args.Length > 2 ? int.Parse(args[2]) : 0);
+            var gateway = new Gateway(certificate, args.Length > 2 ? int.Parse(args[2]) : 0, args.Length > 3 ? args[3] : "SHA512");
             string address = "http://127.0.0.1:" + args[0] + "/vrep";
             var host = new ServiceHost(gateway, new Uri(address));
 

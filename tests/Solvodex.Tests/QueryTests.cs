@@ -10,20 +10,21 @@ using Xunit;
 namespace Solvodex.Tests
 {
     /// <summary>
-    /// The gateway stand-in on a free port, answering "not ready" to the given number of polls.
+    /// The gateway stand-in on a free port, answering "not ready" to the given number of polls,
+    /// then an answer signed over the given digest.
     /// </summary>
     public sealed class GatewayHost : IDisposable
     {
         private readonly Process gateway;
 
-        public GatewayHost(int notReadyPolls)
+        public GatewayHost(int notReadyPolls, string digest = "SHA512")
         {
             var free = new TcpListener(IPAddress.Loopback, 0);
             free.Start();
             string port = ((IPEndPoint)free.LocalEndpoint).Port.ToString();
             free.Stop();
             string exe = Directory.GetFiles(Path.Combine(TestHost.RepoRoot, "stubs", "Vrep", "bin"), "Vrep.exe", SearchOption.AllDirectories).First();
-            gateway = TestHost.Start("mono", new[] { exe, port, Path.Combine(TestHost.CertDir, "vrep.pfx"), notReadyPolls.ToString() });
+            gateway = TestHost.Start("mono", new[] { exe, port, Path.Combine(TestHost.CertDir, "vrep.pfx"), notReadyPolls.ToString(), digest });
             Url = gateway.StandardOutput.ReadLine().Replace("Listening on ", "");
             Assert.StartsWith("http://127.0.0.1:", Url);
         }
@@ -108,6 +109,19 @@ namespace Solvodex.Tests
                 var closed = Database.GetLogItem(earlier.solvodexId);
                 Assert.NotNull(closed.solvodexZrusDatum);
                 Assert.Contains("Envelope", closed.solvodexZrusXML);
+            }
+        }
+
+        [Fact]
+        public void AnAnswerSignedOverAnotherDigestIsImportedAllTheSame()
+        {
+            using (var gateway = new GatewayHost(0, "SHA256"))
+            {
+                var log = Run(Query("87654321"), gateway.Url);
+
+                Assert.False(log.solvodexJeChyba, log.solvodexChybaPopis);
+                Assert.Contains("xmlenc#sha256", log.solvodexOdpXML);
+                Assert.Equal(new[] { "C3001" }, host.Query<string>("SELECT solvodexTyp || solvodexIdNotifikace FROM sszSOLVODEXTmp"));
             }
         }
 
