@@ -76,11 +76,16 @@ namespace Solvodex.Channels
             }
             catch (FaultException ex)
             {
-                MessageFault fault = ex.CreateMessageFault();
-                // GetDetail throws if the fault carries no GGErrorException detail, and that throw
-                // is not caught here; the Ex variants wrap this step for that reason.
-                GGErrorException gge = fault.GetDetail<GGErrorException>();
-                Trace.WriteLine(string.Format("VREP Exception: {0} {1} {2} {3}", gge.Number, gge.RaisedBy, gge.Type, gge.Text));
+                try
+                {
+                    MessageFault fault = ex.CreateMessageFault();
+                    GGErrorException gge = fault.GetDetail<GGErrorException>();
+                    Trace.WriteLine(string.Format("VREP Exception: {0} {1} {2} {3}", gge.Number, gge.RaisedBy, gge.Type, gge.Text));
+                }
+                catch
+                {
+                    Trace.WriteLine("VREP Exception: " + ex.Message);
+                }
             }
             catch (XmlException xe)
             {
@@ -203,9 +208,16 @@ namespace Solvodex.Channels
             }
             catch (FaultException ex)
             {
-                MessageFault fault = ex.CreateMessageFault();
-                GGErrorException gge = fault.GetDetail<GGErrorException>();
-                Trace.WriteLine(string.Format("VREP Exception: {0} {1} {2} {3}", gge.Number, gge.RaisedBy, gge.Type, gge.Text));
+                try
+                {
+                    MessageFault fault = ex.CreateMessageFault();
+                    GGErrorException gge = fault.GetDetail<GGErrorException>();
+                    Trace.WriteLine(string.Format("VREP Exception: {0} {1} {2} {3}", gge.Number, gge.RaisedBy, gge.Type, gge.Text));
+                }
+                catch
+                {
+                    Trace.WriteLine("VREP Exception: " + ex.Message);
+                }
             }
             catch (XmlException xe)
             {
@@ -302,9 +314,16 @@ namespace Solvodex.Channels
             }
             catch (FaultException ex)
             {
-                MessageFault fault = ex.CreateMessageFault();
-                GGErrorException gge = fault.GetDetail<GGErrorException>();
-                Trace.WriteLine(string.Format("VREP Exception: {0} {1} {2} {3}", gge.Number, gge.RaisedBy, gge.Type, gge.Text));
+                try
+                {
+                    MessageFault fault = ex.CreateMessageFault();
+                    GGErrorException gge = fault.GetDetail<GGErrorException>();
+                    Trace.WriteLine(string.Format("VREP Exception: {0} {1} {2} {3}", gge.Number, gge.RaisedBy, gge.Type, gge.Text));
+                }
+                catch
+                {
+                    Trace.WriteLine("VREP Exception: " + ex.Message);
+                }
             }
             catch (System.ServiceModel.Security.MessageSecurityException msx)
             {
