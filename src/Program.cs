@@ -284,8 +284,8 @@ namespace Solvodex {
             if (!log.solvodexDatHotovo.HasValue)
             {
                 log.solvodexDatHotovo = DateTime.Now;
-                Database.UpdateLogItem(log);
             }
+            Database.UpdateLogItem(log);
         }
 
         private static void GetOdpOnly(int logId, string dbString)
