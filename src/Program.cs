@@ -80,7 +80,7 @@ namespace Solvodex {
                 }
                 String certPublicKey = log.solvodexCert1;
                 String certPrivateKey = log.solvodexCert2;
-                String sablona = log.solvodexCert3;
+                String keyCertificate = log.solvodexCert3;
                 Solvodex.Channels.VREPWSChannel channel = new Channels.VREPWSChannel();
                 channel.URIAnonymous = url;
                 channel.Initialize(Solvodex.Configuration.SubmissionDemoConfiguration.Configuration.VREPWSChannels[0]);
@@ -102,10 +102,10 @@ namespace Solvodex {
                         System.Threading.Thread.Sleep(TimeSpan.FromMinutes(1));
                     }
                 }
-                X509Certificate2 certPublick = Utils.GetCertificate(certPrivateKey);
-                CheckCertValidityOrDie(certPublick, certPrivateKey, log);
-                X509Certificate2 certPrivate = Utils.GetCertificate(certPublicKey);
-                CheckCertValidityOrDie(certPrivate, certPublicKey, log);
+                X509Certificate2 certPrivate = Utils.GetCertificate(certPrivateKey);
+                CheckCertValidityOrDie(certPrivate, certPrivateKey, log);
+                X509Certificate2 certPublic = Utils.GetCertificate(certPublicKey);
+                CheckCertValidityOrDie(certPublic, certPublicKey, log);
 
                 var sub = new Solvodex.Submissions.GovTalkSubmission();
                 String templatePath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, @"Data\Templates\dzdpn.request.xml");
@@ -118,12 +118,12 @@ namespace Solvodex {
                 }
                 string template = File.ReadAllText(templatePath);
                 String keyContent = "";
-                if (sablona.Contains('.') && File.Exists(sablona))
-                    keyContent = File.ReadAllText(sablona); //read from file
+                if (keyCertificate.Contains('.') && File.Exists(keyCertificate))
+                    keyContent = File.ReadAllText(keyCertificate); //read from file
                 else
                 {
-                    X509Certificate2 keyCert = Utils.GetCertificateFromStore(sablona);
-                    CheckCertValidityOrDie(keyCert, sablona, log);
+                    X509Certificate2 keyCert = Utils.GetCertificateFromStore(keyCertificate);
+                    CheckCertValidityOrDie(keyCert, keyCertificate, log);
                     var certBytes = keyCert.Export(X509ContentType.Cert);
                     keyContent = Convert.ToBase64String(certBytes);
                 }
@@ -138,7 +138,7 @@ namespace Solvodex {
                 }
                 log.solvodexPozXML0 = template;
                 Database.UpdateLogItem(log);
-                sub.Initialize(ref submission, new KeyValuePair<string, string>("VS", log.solvodexVS), subType, certPublick, certPrivate);
+                sub.Initialize(ref submission, new KeyValuePair<string, string>("VS", log.solvodexVS), subType, certPrivate, certPublic);
 
                 Logger.LogInfo("submit");
                 Console.WriteLine("submit");
@@ -183,7 +183,7 @@ namespace Solvodex {
                         if (!String.IsNullOrEmpty(log.solvodexChybaPopis)) log.solvodexJeChyba = true;
                         log.solvodexOdpXML0 = pollEx2.Tag as string;
                         log.solvodexOdpXML = pollEx2.BodyXML;
-                        var decodeXml = Xml.Decode(pollEx2.BodyXML, certPublick);
+                        var decodeXml = Xml.Decode(pollEx2.BodyXML, certPrivate);
                         log.solvodexOdpXML1 = decodeXml;
                         Database.UpdateLogItem(log);
                         var o = Xml.Parse(decodeXml);
@@ -297,7 +297,7 @@ namespace Solvodex {
                 CryptoConfig.AddAlgorithm(typeof(RSAPKCS1SHA256SignatureDescription), "https://www.w3.org/TR/2002/REC-xmldsig-core-20020212/xmldsig-core-schema.xsd#rsa-sha256");
                 ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
                 String certPrivateKey = log.solvodexCert2;
-                X509Certificate2 certPublick = Utils.GetCertificate(certPrivateKey);
+                X509Certificate2 certPrivate = Utils.GetCertificate(certPrivateKey);
                 string url = Database.GetVrepUrl();
                 var channel = new Solvodex.Channels.VREPWSChannel();
                 channel.URIAnonymous = url;
@@ -314,7 +314,7 @@ namespace Solvodex {
                 try { 
                     if (pollEx2.BodyXML == null || pollEx2.BodyXML.IndexOf("Message", 0, StringComparison.CurrentCultureIgnoreCase) == -1)
                         throw new Exceptions.MissingMessageException();
-                    var decodeXml = Xml.Decode(pollEx2.BodyXML, certPublick);
+                    var decodeXml = Xml.Decode(pollEx2.BodyXML, certPrivate);
                     log.solvodexOdpXML1 = decodeXml;
                     Database.UpdateLogItem(log);                    
                     var o = Xml.Parse(decodeXml);
