@@ -86,17 +86,17 @@ namespace Solvodex {
                 channel.Initialize(Solvodex.Configuration.SubmissionDemoConfiguration.Configuration.VREPWSChannels[0]);
 
 
-                List<TableLogItem> log2s = Database.GetUnfinishedLogItems(log.solvodexVS);
+                List<TableLogItem> unfinishedLogs = Database.GetUnfinishedLogItems(log.solvodexVS);
                 //Uzavření dřívějších
-                if (log2s != null && log2s.Count > 0)
+                if (unfinishedLogs != null && unfinishedLogs.Count > 0)
                 {
                     Logger.LogInfo("Closing unfinished items");
                     Console.WriteLine("Closing unfinished items");
-                    foreach (TableLogItem lg in log2s)
+                    foreach (TableLogItem lg in unfinishedLogs)
                     {
-                        var pollEx2 = channel.CompleteTransactionEx(new Settings.SubmissionInfo { ID = lg.solvodexVrepID, VS = lg.solvodexVS, ClassName = CLASSNAME });
-                        lg.solvodexZrusXML0 = pollEx2.Tag as string;
-                        lg.solvodexZrusXML  = pollEx2.BodyXML;
+                        var closeEx = channel.CompleteTransactionEx(new Settings.SubmissionInfo { ID = lg.solvodexVrepID, VS = lg.solvodexVS, ClassName = CLASSNAME });
+                        lg.solvodexZrusXML0 = closeEx.Tag as string;
+                        lg.solvodexZrusXML  = closeEx.BodyXML;
                         lg.solvodexZrusDatum = DateTime.Now;
                         Database.UpdateLogItem(lg);
                         System.Threading.Thread.Sleep(TimeSpan.FromMinutes(1));
@@ -131,10 +131,10 @@ namespace Solvodex {
                 var submission = Encoding.UTF8.GetBytes(template);
 
                 Solvodex.Configuration.SubmissionElement subType = null;
-                foreach (Solvodex.Configuration.SubmissionElement sub1 in Solvodex.Configuration.SubmissionDemoConfiguration.Configuration.SubmissionTypes)
+                foreach (Solvodex.Configuration.SubmissionElement element in Solvodex.Configuration.SubmissionDemoConfiguration.Configuration.SubmissionTypes)
                 {
-                    if (sub1.MemberName == "dzdpn")
-                        subType = sub1;
+                    if (element.MemberName == "dzdpn")
+                        subType = element;
                 }
                 log.solvodexPozXML0 = template;
                 Database.UpdateLogItem(log);
@@ -142,30 +142,30 @@ namespace Solvodex {
 
                 Logger.LogInfo("submit");
                 Console.WriteLine("submit");
-                var pollEx1 = channel.SendSubmissionEx(sub);
-                if (pollEx1 != null)
+                var submitEx = channel.SendSubmissionEx(sub);
+                if (submitEx != null)
                 {
-                    log.solvodexPozXML = pollEx1.BodyXML;
-                    log.solvodexVrepID = pollEx1.AckInfo.ID;
-                    log.solvodexCsszID = pollEx1.AckInfo.internalID;
+                    log.solvodexPozXML = submitEx.BodyXML;
+                    log.solvodexVrepID = submitEx.AckInfo.ID;
+                    log.solvodexCsszID = submitEx.AckInfo.internalID;
                     Database.UpdateLogItem(log);
-                    var d = pollEx1.PollResponse.PollInterval;
+                    var pollInterval = submitEx.PollResponse.PollInterval;
                    
                     try
                     {
                         int attempts = POLL_ATTEMPTS;
-                        Channels.PollResponseEx pollEx2 = null;
+                        Channels.PollResponseEx pollEx = null;
                         while (attempts-- > 0)
                         {
                             //Get result
                             //block thread for  predefined time
-                            Logger.LogInfo($"poll (interval: {d})");
-                            Console.WriteLine($"poll (interval: {d})");
-                            System.Threading.Thread.Sleep(d); //po jaké době má program obnovit stav                                
+                            Logger.LogInfo($"poll (interval: {pollInterval})");
+                            Console.WriteLine($"poll (interval: {pollInterval})");
+                            System.Threading.Thread.Sleep(pollInterval); //po jaké době má program obnovit stav                                
 
                             var info = new Settings.SubmissionInfo { ID = log.solvodexVrepID, internalID = log.solvodexCsszID, VS = log.solvodexVS, ClassName = CLASSNAME };
-                            pollEx2 = channel.PollForResponseEx(info);
-                            if (pollEx2.BodyXML == null || pollEx2.BodyXML.IndexOf("Message", 0, StringComparison.CurrentCultureIgnoreCase) == -1) {
+                            pollEx = channel.PollForResponseEx(info);
+                            if (pollEx.BodyXML == null || pollEx.BodyXML.IndexOf("Message", 0, StringComparison.CurrentCultureIgnoreCase) == -1) {
                                 continue;
                             }
                             else {
@@ -173,21 +173,20 @@ namespace Solvodex {
                             }
                         }                          
 
-                        if (pollEx2.BodyXML == null || pollEx2.BodyXML.IndexOf("Message", 0, StringComparison.CurrentCultureIgnoreCase) == -1) {
-                            log.solvodexOdpXML = pollEx2.BodyXML;
+                        if (pollEx.BodyXML == null || pollEx.BodyXML.IndexOf("Message", 0, StringComparison.CurrentCultureIgnoreCase) == -1) {
+                            log.solvodexOdpXML = pollEx.BodyXML;
                             throw new Exceptions.MissingMessageException();
                         }
 
-                        if (!String.IsNullOrEmpty(pollEx2.AckInfo.errTxt)) log.solvodexChybaPopis = pollEx2.AckInfo.errTxt;
-                        else if (!String.IsNullOrEmpty(pollEx2.Exception)) log.solvodexChybaPopis = pollEx2.Exception;
+                        if (!String.IsNullOrEmpty(pollEx.AckInfo.errTxt)) log.solvodexChybaPopis = pollEx.AckInfo.errTxt;
+                        else if (!String.IsNullOrEmpty(pollEx.Exception)) log.solvodexChybaPopis = pollEx.Exception;
                         if (!String.IsNullOrEmpty(log.solvodexChybaPopis)) log.solvodexJeChyba = true;
-                        log.solvodexOdpXML0 = pollEx2.Tag as string;
-                        log.solvodexOdpXML = pollEx2.BodyXML;
-                        var decodeXml = Xml.Decode(pollEx2.BodyXML, certPrivate);
+                        log.solvodexOdpXML0 = pollEx.Tag as string;
+                        log.solvodexOdpXML = pollEx.BodyXML;
+                        var decodeXml = Xml.Decode(pollEx.BodyXML, certPrivate);
                         log.solvodexOdpXML1 = decodeXml;
                         Database.UpdateLogItem(log);
-                        var o = Xml.Parse(decodeXml);
-                        Database.Import(o);
+                        Database.Import(Xml.Parse(decodeXml));
                     }
                     catch (Exceptions.MissingMessageException) {
                         log.solvodexJeChyba = true;                        
@@ -207,12 +206,12 @@ namespace Solvodex {
                     try {
                         Logger.LogInfo("dispose");
                         Console.WriteLine("dispose");
-                        System.Threading.Thread.Sleep(d);
+                        System.Threading.Thread.Sleep(pollInterval);
                         //odhlásit se
-                        var info1 = new Settings.SubmissionInfo { VS = log.solvodexVS, ClassName = sub.ClassName, ID = pollEx1.AckInfo.ID };
-                        var pollEx3 = channel.CompleteTransactionEx(info1);
-                        log.solvodexZrusXML0 = pollEx3.Tag as string;
-                        log.solvodexZrusXML = pollEx3.BodyXML;
+                        var closeInfo = new Settings.SubmissionInfo { VS = log.solvodexVS, ClassName = sub.ClassName, ID = submitEx.AckInfo.ID };
+                        var closeEx = channel.CompleteTransactionEx(closeInfo);
+                        log.solvodexZrusXML0 = closeEx.Tag as string;
+                        log.solvodexZrusXML = closeEx.BodyXML;
                         log.solvodexZrusDatum = DateTime.Now;
                     }
                     catch (Exception ex) {
@@ -254,11 +253,10 @@ namespace Solvodex {
             _logger = new FileLogger(Path.Combine(baseDir, $"{fileName}.log"));
             AppDomain.CurrentDomain.UnhandledException += new UnhandledExceptionEventHandler(GlobalExceptionHandler);
 
-            var a = args;
             Directory.SetCurrentDirectory(AppDomain.CurrentDomain.BaseDirectory);
-            if (a.Length == 0) Utils.ShowCertificates("CZ");
-            else if (a.Length == 2) Main(int.Parse(a[0]), a[1]);
-            else if (a.Length == 3 && a[2].ToLower() == "parse") ParseOdpXML1Only(int.Parse(a[0]), a[1]);
+            if (args.Length == 0) Utils.ShowCertificates("CZ");
+            else if (args.Length == 2) Main(int.Parse(args[0]), args[1]);
+            else if (args.Length == 3 && args[2].ToLower() == "parse") ParseOdpXML1Only(int.Parse(args[0]), args[1]);
             else
             {
                 _logger.LogInfo("Bad argument count");
@@ -273,8 +271,7 @@ namespace Solvodex {
             Database.DeleteItems();
             try
             {
-                var o= Xml.Parse(log.solvodexOdpXML1);
-                Database.Import(o);
+                Database.Import(Xml.Parse(log.solvodexOdpXML1));
                 log.solvodexJeChyba = false;                
             }
             catch (Exception ex) {
@@ -305,20 +302,19 @@ namespace Solvodex {
                 Logger.LogInfo("poll");
                 Console.WriteLine("poll");
                 var info = new Settings.SubmissionInfo { ID = log.solvodexVrepID, internalID = log.solvodexCsszID, VS = log.solvodexVS, ClassName = CLASSNAME };
-                var pollEx2 = channel.PollForResponseEx(info);
-                if (!String.IsNullOrEmpty(pollEx2.AckInfo.errTxt)) log.solvodexChybaPopis = pollEx2.AckInfo.errTxt;
-                else if (!String.IsNullOrEmpty(pollEx2.Exception)) log.solvodexChybaPopis = pollEx2.Exception;
+                var pollEx = channel.PollForResponseEx(info);
+                if (!String.IsNullOrEmpty(pollEx.AckInfo.errTxt)) log.solvodexChybaPopis = pollEx.AckInfo.errTxt;
+                else if (!String.IsNullOrEmpty(pollEx.Exception)) log.solvodexChybaPopis = pollEx.Exception;
                 if (!String.IsNullOrEmpty(log.solvodexChybaPopis)) log.solvodexJeChyba = true;
-                log.solvodexOdpXML0 = pollEx2.Tag as string;
-                log.solvodexOdpXML = pollEx2.BodyXML;
+                log.solvodexOdpXML0 = pollEx.Tag as string;
+                log.solvodexOdpXML = pollEx.BodyXML;
                 try { 
-                    if (pollEx2.BodyXML == null || pollEx2.BodyXML.IndexOf("Message", 0, StringComparison.CurrentCultureIgnoreCase) == -1)
+                    if (pollEx.BodyXML == null || pollEx.BodyXML.IndexOf("Message", 0, StringComparison.CurrentCultureIgnoreCase) == -1)
                         throw new Exceptions.MissingMessageException();
-                    var decodeXml = Xml.Decode(pollEx2.BodyXML, certPrivate);
+                    var decodeXml = Xml.Decode(pollEx.BodyXML, certPrivate);
                     log.solvodexOdpXML1 = decodeXml;
                     Database.UpdateLogItem(log);                    
-                    var o = Xml.Parse(decodeXml);
-                    Database.Import(o);
+                    Database.Import(Xml.Parse(decodeXml));
                 }
                 catch (Exceptions.MissingMessageException) {
                     log.solvodexJeChyba = true;
