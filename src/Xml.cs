@@ -49,7 +49,7 @@ namespace Solvodex
                 encEnvelope.Decrypt(crts);
             }
             catch (Exception ex) {
-                System.Diagnostics.Trace.WriteLine(string.Format("Exception while decrypting: {0}", (object)ex.ToString()));
+                System.Diagnostics.Trace.WriteLine(string.Format("Exception while decrypting: {0}", ex.ToString()));
                 return new byte[0];
             }
             return encEnvelope.ContentInfo.Content;
@@ -65,8 +65,7 @@ namespace Solvodex
                     var data = Convert.FromBase64String(body.Value);
                     var decrypted = Decrypt(ref data, crt);   
                     var decompressed = wSResponse.Decompress(ref decrypted);
-                    var res = System.Text.Encoding.UTF8.GetString(decompressed);
-                    return res;
+                    return System.Text.Encoding.UTF8.GetString(decompressed);
                 }
         }
 
@@ -77,8 +76,7 @@ namespace Solvodex
                 using (var reader = new StringReader(xml))
                 using (var r = XmlReader.Create(reader, new XmlReaderSettings { ConformanceLevel = ConformanceLevel.Fragment }))
                 {
-                    var obj = (DzdpnOdpoved.DZDPNOdpoved)serializer.Deserialize(r);
-                    return obj;
+                    return (DzdpnOdpoved.DZDPNOdpoved)serializer.Deserialize(r);
                 }
             }
             catch (Exception ex) { throw ex; }
