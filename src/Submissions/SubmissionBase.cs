@@ -80,7 +80,7 @@ namespace Solvodex.Submissions
 			XmlNode xBody = null;
 			XmlNode xVpr = null;
 			XmlNode xReply = null;
-			XmlNode signatureTime = null;
+			XmlNode xNode = null;
 
 			if (xCSSZMessage != null)
 			{
@@ -89,14 +89,14 @@ namespace Solvodex.Submissions
 				ack.sigValid = valid;
 
 				//TimeStamp
-				signatureTime = xCSSZMessage.SelectSingleNode("//*[local-name()='Message']/*[local-name()='Header']/*[local-name()='Signature']/*[local-name()='TimeStamp']/*[local-name()='date']");
-				if (signatureTime != null) ack.sigDate = signatureTime.InnerText;
+				xNode = xCSSZMessage.SelectSingleNode("//*[local-name()='Message']/*[local-name()='Header']/*[local-name()='Signature']/*[local-name()='TimeStamp']/*[local-name()='date']");
+				if (xNode != null) ack.sigDate = xNode.InnerText;
 
-				signatureTime = xCSSZMessage.SelectSingleNode("//*[local-name()='Message']/*[local-name()='Header']/*[local-name()='Signature']/*[local-name()='TimeStamp']/*[local-name()='time']");
-				if (signatureTime != null) ack.sigTime = signatureTime.InnerText;
+				xNode = xCSSZMessage.SelectSingleNode("//*[local-name()='Message']/*[local-name()='Header']/*[local-name()='Signature']/*[local-name()='TimeStamp']/*[local-name()='time']");
+				if (xNode != null) ack.sigTime = xNode.InnerText;
 
 				//ProcessingResult
-				signatureTime = xCSSZMessage.SelectSingleNode("//*[local-name()='Message']/*[local-name()='Body']/*[local-name()='Body']");
+				xNode = xCSSZMessage.SelectSingleNode("//*[local-name()='Message']/*[local-name()='Body']/*[local-name()='Body']");
 				xBody = xCSSZMessage.SelectSingleNode("//*[local-name()='Message']/*[local-name()='Body']/*[local-name()='ProcessingResult']");
 				if (xBody != null)
 				{
@@ -121,13 +121,13 @@ namespace Solvodex.Submissions
 					string data = "";
 
 					//Read Data Into String
-					signatureTime = xCSSZMessage.SelectSingleNode("//*[local-name()='Message']/*[local-name()='Body']/*[local-name()='ProcessingResponse']/*[local-name()='Data']");
-					if (signatureTime != null)
+					xNode = xCSSZMessage.SelectSingleNode("//*[local-name()='Message']/*[local-name()='Body']/*[local-name()='ProcessingResponse']/*[local-name()='Data']");
+					if (xNode != null)
 					{
-						encryptionAlgorithm = signatureTime.Attributes["encryptionAlgorithm"].Value;
-						compression = signatureTime.Attributes["compression"].Value;
-						contentEncoding = signatureTime.Attributes["contentEncoding"].Value;
-						data = signatureTime.InnerText;
+						encryptionAlgorithm = xNode.Attributes["encryptionAlgorithm"].Value;
+						compression = xNode.Attributes["compression"].Value;
+						contentEncoding = xNode.Attributes["contentEncoding"].Value;
+						data = xNode.InnerText;
 					}
 
 					// With data begin a decryption
@@ -166,8 +166,7 @@ namespace Solvodex.Submissions
 						}
 						if (outStream.Length > 0)
 						{
-							byte[] b = outStream.ToArray();
-							return b;
+							return outStream.ToArray();
 						}
 						return new Byte[0];
 					}
@@ -243,12 +242,12 @@ namespace Solvodex.Submissions
 				digest = canonicalized.GetDigestedOutput(new System.Security.Cryptography.SHA512Managed());
 			}
 			Trace.WriteLine("Validate signature");
-			SignedCms VerificationINPUT = new SignedCms();
-			VerificationINPUT.Decode(Convert.FromBase64String(signature));
+			SignedCms verification = new SignedCms();
+			verification.Decode(Convert.FromBase64String(signature));
 
 			try
 			{
-				VerificationINPUT.CheckSignature(false);
+				verification.CheckSignature(false);
 			}
 			catch (Exception e)
 			{
@@ -256,7 +255,7 @@ namespace Solvodex.Submissions
 				valid = false;
 			}
 
-			byte[] decryptedDigest = VerificationINPUT.ContentInfo.Content;
+			byte[] decryptedDigest = verification.ContentInfo.Content;
 			Trace.WriteLine("Compare hash bytes");
 			if (digest == null || decryptedDigest.Length != digest.Length) return false;
 			for (int i = 0; i < digest.Length; i++)
@@ -306,7 +305,7 @@ namespace Solvodex.Submissions
 				SignedCms cms = new SignedCms();
 				cms.Decode(readbytes);
 				byte[] signedSequence = cms.ContentInfo.Content;
-				X509Certificate2 signer = (X509Certificate2)cms.Certificates[cms.Certificates.Count - 1];
+				X509Certificate2 signer = cms.Certificates[cms.Certificates.Count - 1];
 				Trace.WriteLine("GGSig validation signer " + signer.Subject + " " + signer.Issuer);
 				try
 				{
@@ -342,7 +341,7 @@ namespace Solvodex.Submissions
 				//Get Certificate
 				XmlNode sigCert = signedNode.SelectSingleNode("//*[local-name()='Signature']/*[local-name()='Object']/*[local-name()='SignatureProperties' and @Id='gg.x509']/*[local-name()='SignatureProperty']/*[local-name()='SignerCertificate']");
 				X509Certificate2 signer = new X509Certificate2();
-				signer.Import(Convert.FromBase64String(sigCert.InnerText.ToString()));
+				signer.Import(Convert.FromBase64String(sigCert.InnerText));
 				Trace.WriteLine("XMLDSIG timestamp " + signedNode.SelectSingleNode("//*[local-name()='Signature']/*[local-name()='Object']/*[local-name()='SignatureProperties' and @Id='gg.properties']/*[local-name()='SignatureProperty']/*[local-name()='TimeStamp']").InnerText);
 				Trace.WriteLine("XMLDSIG correlationID " + signedNode.SelectSingleNode("//*[local-name()='Signature']/*[local-name()='Object']/*[local-name()='SignatureProperties' and @Id='gg.properties']/*[local-name()='SignatureProperty']/*[local-name()='CorrelationID']").InnerText);
 
@@ -360,14 +359,7 @@ namespace Solvodex.Submissions
 					XmlElement xmlDigitalSignature = (XmlElement)nodeList[0];
 					signedXml.LoadXml(xmlDigitalSignature);
 
-					if (xmlDigitalSignature.GetElementsByTagName("KeyInfo").Count == 0)
-					{
-						valid = signedXml.CheckSignature(signer, false);
-					}
-					else
-					{
-						valid = signedXml.CheckSignature(signer, false);
-					}
+					valid = signedXml.CheckSignature(signer, false);
 
 					if (valid)
 					{
@@ -392,7 +384,7 @@ namespace Solvodex.Submissions
 		}
 		private static string VREPStripWhitespaces(string xml)
 		{
-			int ofTag, ofWs;
+			int ofTag;
 
 			int i = 0;
 			while ((i = xml.IndexOf(">", i)) != -1)
