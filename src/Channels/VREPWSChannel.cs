@@ -36,7 +36,7 @@ namespace Solvodex.Channels
         {
             Trace.WriteLine(string.Format("Reading settings for channel {0}", InternalDisplayName()));
 
-            Trace.WriteLine(string.Format("Encoding submission"));
+            Trace.WriteLine("Encoding submission");
             // Only the inner XML of the GovTalkMessage Body is sent; if the encoded submission has
             // no such Body this is null and the GetString call below throws before any try block.
             byte[] rawRequest = this.GetMinimalMessage(ref submission);
@@ -67,11 +67,11 @@ namespace Solvodex.Channels
                 var response = proxy.Submit(submission.ClassName, bodyparts, parameters);
                 byte[] rawResponse = Convert.FromBase64String(response.BodyBase64XML);
                 this.OnSubmissionData(new SubmissionDataEventArgs(submission.InternalID, ref rawResponse, "ack"));
-                Trace.WriteLine(string.Format("Decoding ack"));
+                Trace.WriteLine("Decoding ack");
                 SubmissionStatus status;
                 // DecodeAck stores the result in this.Ack via InternalDecode, which is what the
                 // created event below reads, so this call must run first.
-                var ack = this.DecodeAck(ref response, submission, out status);
+                this.DecodeAck(ref response, submission, out status);
                 this.OnSubmissionCreated(new SubmissionCreatedEventArgs(new SubmissionRecord(this.Ack, this.DisplayName)));
             }
             catch (FaultException ex)
@@ -109,7 +109,7 @@ namespace Solvodex.Channels
         {
             Trace.WriteLine(string.Format("Reading settings for channel {0}", InternalDisplayName()));
 
-            Trace.WriteLine(string.Format("Encoding submission"));
+            Trace.WriteLine("Encoding submission");
             byte[] rawRequest = this.GetMinimalMessage(ref submission);
             this.OnSubmissionData(new SubmissionDataEventArgs(submission.InternalID, ref rawRequest, "submit"));
             XmlDocument doc = new XmlDocument();
@@ -143,7 +143,7 @@ namespace Solvodex.Channels
                 rex.BodyXML = System.Text.Encoding.UTF8.GetString(rawResponse);
 
                 this.OnSubmissionData(new SubmissionDataEventArgs(submission.InternalID, ref rawResponse, "ack"));
-                Trace.WriteLine(string.Format("Decoding ack"));
+                Trace.WriteLine("Decoding ack");
                 SubmissionStatus status;
                 var ack = this.DecodeAck(ref response, submission, out status);
                 rex.AckInfo = ack;
@@ -194,15 +194,15 @@ namespace Solvodex.Channels
             parameters.Add(new OptionalParameter() { ParameterName = "key", ParameterType = "vars", ParameterValue = submission.VS });
             try
             {
-                Trace.WriteLine(string.Format("Encoding poll"));
+                Trace.WriteLine("Encoding poll");
                 var response = proxy.Poll(submission.ID, parameters);
                 // Both traces come from the listener, so they must be read after Poll and before
                 // any further call on this proxy.
                 this.ProcessRequest(proxy, submission.internalID, "poll");
                 this.ProcessResponse(proxy, submission.internalID, "resp");
-                Trace.WriteLine(string.Format("Decoding response"));
+                Trace.WriteLine("Decoding response");
                 SubmissionStatus status;
-                var ack = this.DecodeAck(ref response, submission, out status);
+                this.DecodeAck(ref response, submission, out status);
 
                 this.OnSubmissionStatus(new SubmissionStatusEventArgs(submission.internalID, status));
             }
@@ -242,7 +242,7 @@ namespace Solvodex.Channels
             PollResponseEx rex = new PollResponseEx(null);
             try
             {
-                Trace.WriteLine(string.Format("Encoding poll"));
+                Trace.WriteLine("Encoding poll");
                 var response = proxy.Poll(submission.ID, parameters);
                 rex = new PollResponseEx(response);
                 byte[] rawResponse = Convert.FromBase64String(response.BodyBase64XML);
@@ -250,7 +250,7 @@ namespace Solvodex.Channels
                 rex.Tag = proxy.Listener.LastRequest;
                 this.ProcessRequest(proxy, submission.internalID, "poll");
                 this.ProcessResponse(proxy, submission.internalID, "resp");
-                Trace.WriteLine(string.Format("Decoding response"));
+                Trace.WriteLine("Decoding response");
                 SubmissionStatus status;
                 var ack = this.DecodeAck(ref response, submission, out status);
                 rex.AckInfo = ack;
@@ -301,13 +301,13 @@ namespace Solvodex.Channels
             parameters.Add(new OptionalParameter() { ParameterName = "key", ParameterType = "vars", ParameterValue = submission.VS });
             try
             {
-                Trace.WriteLine(string.Format("Encoding delete"));
+                Trace.WriteLine("Encoding delete");
                 proxy.Dispose(submission.ID, parameters);
                 // Unlike polling, these events are keyed by submission.ID rather than internalID,
                 // and the request is raised under the "poll" data ID.
                 this.ProcessRequest(proxy, submission.ID, "poll");
                 this.ProcessResponse(proxy, submission.ID, "close");
-                Trace.WriteLine(string.Format("Decoding response"));
+                Trace.WriteLine("Decoding response");
                 // Finished is assumed once Dispose returns without a fault.
                 SubmissionStatus status = SubmissionStatus.finished;
                 this.OnSubmissionStatus(new SubmissionStatusEventArgs(submission.internalID, status));
@@ -344,7 +344,7 @@ namespace Solvodex.Channels
             PollResponseEx rex = new PollResponseEx(null);
             try
             {
-                Trace.WriteLine(string.Format("Encoding delete"));
+                Trace.WriteLine("Encoding delete");
                 proxy.Dispose(submission.ID, parameters);
                 // Dispose has no reply body, so BodyXML takes the raw SOAP response text captured
                 // by the listener instead of a decoded body.
@@ -353,7 +353,7 @@ namespace Solvodex.Channels
                 rex.BodyXML = proxy.Listener.LastResponse;
                 this.ProcessRequest(proxy, submission.ID, "poll");
                 this.ProcessResponse(proxy, submission.ID, "close");
-                Trace.WriteLine(string.Format("Decoding response"));
+                Trace.WriteLine("Decoding response");
                 SubmissionStatus status = SubmissionStatus.finished;
                 this.OnSubmissionStatus(new SubmissionStatusEventArgs(submission.internalID, status));
             }
@@ -498,9 +498,7 @@ namespace Solvodex.Channels
             httpSignBinding.SendTimeout = new TimeSpan(0, TIMEOUT, 0);
             httpSignBinding.OpenTimeout = new TimeSpan(0, TIMEOUT, 0);
             httpSignBinding.Security.Message.ClientCredentialType = System.ServiceModel.MessageCredentialType.None;
-            EndpointAddress address1 = new EndpointAddress(address);
-            ServiceClient proxy1 = new ServiceClient(httpSignBinding, address1, true);
-            return proxy1;
+            return new ServiceClient(httpSignBinding, new EndpointAddress(address), true);
         }
 
         private void ProcessRequest(ServiceClient proxy, string internalId, string dataId)
