@@ -15,7 +15,7 @@ namespace Solvodex
     {
         public static string ConnectionString;
 
-        public static void Import(DZDPNOdpoved notic)
+        public static void Import(DZDPNOdpoved answer)
         {
             Program.Logger.LogInfo("Import");
             // The temp table is emptied before anything is inserted, so it only ever holds the
@@ -23,9 +23,9 @@ namespace Solvodex
             // checked here, so old rows may stay and be mixed with the new ones.
             DeleteItems();
 
-            if (notic.Notifikace.VznikSolvodexInfo != null)
+            if (answer.Notifikace.VznikSolvodexInfo != null)
             {
-                foreach (var info in notic.Notifikace.VznikSolvodexInfo)
+                foreach (var info in answer.Notifikace.VznikSolvodexInfo)
                 {
                     TableTmpItem item = new TableTmpItem();
                     // solvodexTyp marks the kind of notification: 'S' onset, 'C' continuation, 'E' end,
@@ -103,9 +103,9 @@ namespace Solvodex
                 }
             }
 
-            if (notic.Notifikace.TrvaniSolvodexInfo != null)
+            if (answer.Notifikace.TrvaniSolvodexInfo != null)
             {
-                foreach (var info in notic.Notifikace.TrvaniSolvodexInfo)
+                foreach (var info in answer.Notifikace.TrvaniSolvodexInfo)
                 {
                     TableTmpItem item = new TableTmpItem();
                     item.solvodexTyp = 'C';
@@ -136,9 +136,9 @@ namespace Solvodex
                 }
             }
 
-            if (notic.Notifikace.UkonceniSolvodexInfo != null)
+            if (answer.Notifikace.UkonceniSolvodexInfo != null)
             {
-                foreach (var info in notic.Notifikace.UkonceniSolvodexInfo)
+                foreach (var info in answer.Notifikace.UkonceniSolvodexInfo)
                 {
                     TableTmpItem item = new TableTmpItem();
                     item.solvodexTyp = 'E';
@@ -168,9 +168,9 @@ namespace Solvodex
                 }
             }
 
-            if (notic.Notifikace.StornoSolvodexInfo != null)
+            if (answer.Notifikace.StornoSolvodexInfo != null)
             {
-                foreach (var info in notic.Notifikace.StornoSolvodexInfo)
+                foreach (var info in answer.Notifikace.StornoSolvodexInfo)
                 {
                     TableTmpItem item = new TableTmpItem();
                     // Cancellation rows carry no dates of incapacity, doctor, addresses or
@@ -190,9 +190,9 @@ namespace Solvodex
                 }
             }
 
-            if (notic.Notifikace.ZmenaSolvodexInfo != null)
+            if (answer.Notifikace.ZmenaSolvodexInfo != null)
             {
-                foreach (var info in notic.Notifikace.ZmenaSolvodexInfo)
+                foreach (var info in answer.Notifikace.ZmenaSolvodexInfo)
                 {
                     TableTmpItem item = new TableTmpItem();
                     item.solvodexTyp = 'G';
@@ -328,8 +328,7 @@ namespace Solvodex
                     string selectSql = @"SELECT *
                                 FROM [sszSOLVODEXLog]
                                 WHERE [solvodexId] = @solvodexId";
-                    var items = cnn.QueryFirstOrDefault<TableLogItem>(selectSql, new { solvodexId = id });
-                    return items;
+                    return cnn.QueryFirstOrDefault<TableLogItem>(selectSql, new { solvodexId = id });
                 }
             }
             catch (Exception excp)
