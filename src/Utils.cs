@@ -9,7 +9,7 @@ namespace Solvodex
 {
     public class Utils
     {
-        public static X509Certificate2 GetCertificateFromStore(String _sn) {
+        public static X509Certificate2 GetCertificateFromStore(String serialNumber) {
             var values = ((StoreName[])Enum.GetValues(typeof(StoreName))).ToList();
             values.Insert(0, StoreName.My);
             foreach (var sn in values) {
@@ -18,17 +18,17 @@ namespace Solvodex
                 var certs = st.Certificates.GetEnumerator();
                 while (certs.MoveNext()) {
                     var cert = certs.Current;
-                    if (String.Equals(cert.SerialNumber, _sn, StringComparison.OrdinalIgnoreCase)) return cert;
+                    if (String.Equals(cert.SerialNumber, serialNumber, StringComparison.OrdinalIgnoreCase)) return cert;
                 }
             }
             return null;
         }
 
         public static X509Certificate2 GetCertificateFromFile(String id) {
-            String[] a = id.Split(';');
-            if (a.Length > 1 && !String.IsNullOrEmpty(a[1]))
-                return new X509Certificate2(a[0], a[1]);
-            return new X509Certificate2(a[0]);
+            String[] parts = id.Split(';');
+            if (parts.Length > 1 && !String.IsNullOrEmpty(parts[1]))
+                return new X509Certificate2(parts[0], parts[1]);
+            return new X509Certificate2(parts[0]);
 
         }
 
@@ -55,11 +55,11 @@ namespace Solvodex
                     if (!String.IsNullOrEmpty(filtr) && !cert.Issuer.Contains(filtr)) continue;
                     string subject = "";
                     if (!String.IsNullOrEmpty(cert.Subject)) {
-                        String[] a = cert.Subject.Split('\r', '\n', ',');
-                        String b = a.FirstOrDefault(x => x.Trim().StartsWith("CN"));
-                        if (b != null) {
-                            a = b.Split(new char[] { '=' }, 2);
-                            if (a.Length > 1) subject = a[1];
+                        String[] parts = cert.Subject.Split('\r', '\n', ',');
+                        String commonName = parts.FirstOrDefault(x => x.Trim().StartsWith("CN"));
+                        if (commonName != null) {
+                            parts = commonName.Split(new char[] { '=' }, 2);
+                            if (parts.Length > 1) subject = parts[1];
                         }
                     }
                     Console.ForegroundColor = ConsoleColor.Green;
